@@ -1547,7 +1547,7 @@ namespace TALTATO.TotemOfSongs
             }
             List<OstCatalog.Track> biomePool;
             // Raids skip the current biome's pool; a beaten biome outside NeverGenericBiomes is
-            // already in the unlocked pool.
+            // already in the unlocked pool while PoolUnlockedBiomes is on.
             if (raid == null && _usePoolBiome.Value && _catalog.BiomeTracks.TryGetValue(biome, out biomePool))
             {
                 if (!BiomeBeaten(p, biome))
@@ -1556,9 +1556,9 @@ namespace TALTATO.TotemOfSongs
                     // setting cannot drop it.
                     AddPool(pools, weights, biomePool, Math.Max(1, _unbeatenWeight.Value));
                 }
-                else if (InBiomeList(_neverGeneric.Value, biome))
+                else if (InBiomeList(_neverGeneric.Value, biome) || !_usePoolUnlocked.Value)
                 {
-                    // Beaten, but still a biome only pick (Mistlands by default).
+                    // Beaten, but still a biome only pick (Mistlands by default, or no unlocked pool).
                     AddPool(pools, weights, biomePool, 1);
                 }
             }
