@@ -48,6 +48,8 @@ namespace Example
                 if (go != null && go.transform.parent == null) UnityEngine.Object.DestroyImmediate(go);
             }
             ZoneTrigger.ResetAll();
+            // The biome map is the game's static; the next world starts in the Meadows, not where this one ended.
+            Heightmap.BiomeAt = p => Heightmap.Biome.Meadows;
         }
 
         public void Wait(float seconds)
@@ -141,6 +143,11 @@ namespace Example
                     Console.WriteLine("loaded " + _saved.Count + " objects");
                     break;
                 case "destroy":
+                    if (arg == "plugin")
+                    {
+                        UnityEngine.Object.Destroy(Plugin);
+                        break;
+                    }
                     Totem t = NearestTotem();
                     if (t != null) ZNetScene.instance.Destroy(t.gameObject);
                     break;
