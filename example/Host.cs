@@ -345,8 +345,11 @@ namespace Example
                 Console.WriteLine("totem at " + t.transform.position + ": " + (t.On ? "on" : "off") + (t.IsHome ? ", home" : ", standard")
                     + ", plays " + t.Plays + ", day '" + t.Day + "', night '" + t.Night + "', volume " + t.Volume
                     + ", tint " + (light != null ? light.color.ToString() : "none")
-                    + ", raven " + (raven != null && raven.gameObject.activeInHierarchy ? "shown" : "none"));
+                    + ", raven " + (raven != null && raven.gameObject.activeInHierarchy ? "shown" : "none")
+                    + (raven != null && raven.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh.subMeshCount == 2 ? " with its note" : ""));
             }
+            // A raven whose totem is gone flies off on its own.
+            foreach (TotemRaven r in UnityEngine.Object.FindObjectsOfType<TotemRaven>()) if (r.transform.parent == null) Console.WriteLine("raven on its own at " + r.transform.position);
         }
 
         private static string Name(UnityEngine.Object o)

@@ -152,7 +152,8 @@ namespace Example
             Gui(game);
             var cam = new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
             cam.tag = "MainCamera";
-            var player = new GameObject("Player", typeof(ZNetView), typeof(Player), typeof(PlayerController));
+            // The player is no networked object of the world, so `load` recreating the world keeps them.
+            var player = new GameObject("Player", typeof(Player), typeof(PlayerController));
             player.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             player.GetComponent<Player>().SetPlayerID(PlayerId);
         }
@@ -288,7 +289,7 @@ namespace Example
             return ravens;
         }
 
-        // A small bird: a box skinned to a hip and a neck bone.
+        // A small bird: a box skinned to a hip and a neck bone, with a harness over its chest.
         private static Mesh RavenMesh(Transform root, SkinnedMeshRenderer smr)
         {
             Transform hip = Child(root.gameObject, "Hip").transform;
@@ -310,6 +311,18 @@ namespace Example
             for (int f = 0; f < 24; f += 4)
             {
                 tris.AddRange(new[] { faces[f], faces[f + 1], faces[f + 2], faces[f], faces[f + 2], faces[f + 3] });
+            }
+            // A chest plate on the hip, and just in front of it the harness, drawn from the harness's part of the texture.
+            for (int q = 0; q < 2; q++)
+            {
+                int at = v.Count;
+                for (int i = 0; i < 4; i++)
+                {
+                    v.Add(new Vector3((i & 1) * 0.2f - 0.1f, (i >> 1) * 0.2f + 0.05f, 0.16f + q * 0.02f));
+                    uv.Add(q == 0 ? new Vector2(0.25f, 0.25f) : new Vector2(0.9f, 0.3f));
+                    w.Add(new BoneWeight { weight0 = 1f });
+                }
+                tris.AddRange(new[] { at, at + 2, at + 3, at, at + 3, at + 1 });
             }
             mesh.SetVertices(v);
             mesh.SetUVs(0, uv);
