@@ -34,6 +34,8 @@ namespace Example
             Paths.BepInExRootPath = Path.GetFullPath(folder);
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
             UnityEngine.Random.InitState(1);
+            // The input is process-wide: each world starts with the mouse, whatever an earlier one used.
+            ZInput.SetGamepadActive(false);
             var host = new Host { Plugin = Chainloader.AddPlugin<Plugin>() };
             World.Build();
             EngineLoop.Frame(1f / Fps);
@@ -242,11 +244,11 @@ namespace Example
             Console.WriteLine("nothing to click holds '" + text + "'");
         }
 
-        // A control's own texts, or those of the row it sits in.
+        // A control's own texts, or those of the row it sits in; a dropdown's own text is only its value, so its row's too.
         private static IEnumerable<TMP_Text> Labels(Selectable s)
         {
             TMP_Text[] own = s.GetComponentsInChildren<TMP_Text>();
-            return own.Length > 0 || s.transform.parent == null ? own : s.transform.parent.GetComponentsInChildren<TMP_Text>();
+            return (own.Length > 0 && !(s is TMP_Dropdown)) || s.transform.parent == null ? own : s.transform.parent.GetComponentsInChildren<TMP_Text>();
         }
 
         private void Pick(int n)
@@ -366,6 +368,11 @@ namespace Example
             object row = cursor.Invoke(null, null);
             TMP_Text name = row != null ? row.GetType().GetField("Name", Any).GetValue(row) as TMP_Text : null;
             Console.WriteLine("cursor: " + (name != null ? name.text : "none"));
+            // The masked list's content moves up as it scrolls.
+            foreach (RectMask2D mask in root.GetComponentsInChildren<RectMask2D>())
+            {
+                Console.WriteLine("list scrolled " + ((RectTransform)mask.transform.GetChild(0)).anchoredPosition.y + " px");
+            }
         }
 
         private static void Walk(Transform t, StringBuilder sb)
