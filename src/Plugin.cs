@@ -565,9 +565,9 @@ namespace TALTATO.TotemOfSongs
 
         internal static bool HomePlaysNow(HomePlays mode, bool night, bool preview)
         {
-            // DayNight always plays; NightOnly plays only at night and any other mode only by day;
-            // a menu preview always plays.
-            return ((mode == HomePlays.DayNight || (mode == HomePlays.NightOnly) == night) || preview);
+            // Always and DayNight play day and night; NightOnly plays only at night, DayOnly only by
+            // day; a menu preview always plays.
+            return ((mode == HomePlays.Always || mode == HomePlays.DayNight || (mode == HomePlays.NightOnly) == night) || preview);
         }
 
         private OstCatalog.Track PickHomeTrack(Player p)
