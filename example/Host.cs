@@ -291,7 +291,13 @@ namespace Example
             }
             string[] a = kind.Split(' ');
             if (a[0] == "off") return;
-            Minimap.PinData pin = Refl.Pins(Minimap.instance).Find(p => p.m_type == Minimap.PinType.Icon1);
+            // The home pin nearest the player, as a world may hold several homes.
+            Minimap.PinData pin = null;
+            foreach (Minimap.PinData p in Refl.Pins(Minimap.instance))
+            {
+                if (p.m_type == Minimap.PinType.Icon1 && (pin == null || Utils.DistanceXZ(p.m_pos, Player.transform.position)
+                    < Utils.DistanceXZ(pin.m_pos, Player.transform.position))) pin = p;
+            }
             if (pin == null)
             {
                 Console.WriteLine("no home pin");
