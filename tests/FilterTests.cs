@@ -15,9 +15,7 @@ namespace TotemOfSongs.Tests
 
         protected MusicTest()
         {
-            // The window would open three seconds in and take the game's input; these tests only listen.
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, "[Biomes]\nAskSoundtrack = false\n");
+            WithoutSoundtrackWindow();
         }
 
         protected static AudioSource Game => Refl.MusicSource(MusicMan.instance);

@@ -11,8 +11,7 @@ namespace TotemOfSongs.Tests
         // The soundtrack window would block the Use key; it is turned off before the host starts.
         private void StartWithoutSoundtrackWindow()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, "[Biomes]\nAskSoundtrack = false\n");
+            WithoutSoundtrackWindow();
             Run("biome Meadows", "day");
         }
 

@@ -10,17 +10,10 @@ namespace TotemOfSongs.Tests
     /// <summary>Job 9, the totem's music menu, and job 10, the "Select your soundtrack" window.</summary>
     public class MenuTests : WorldTest
     {
-        // As after the first run: the soundtrack window stays shut, so the totem's menu is the only window.
-        private void StartWithoutSoundtrackWindow()
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, "[Biomes]\nAskSoundtrack = false\n");
-        }
-
         // Builds what the setup says in the Meadows, then holds Use on the nearest totem.
         private Totem OpenTotemMenu(params string[] setup)
         {
-            StartWithoutSoundtrackWindow();
+            WithoutSoundtrackWindow();
             Run("biome Meadows");
             Run(setup);
             Run("aim body", "hold 1");

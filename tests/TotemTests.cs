@@ -13,8 +13,7 @@ namespace TotemOfSongs.Tests
     {
         protected TotemTest()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllText(ConfigPath, "[Biomes]\nAskSoundtrack = false\n");
+            WithoutSoundtrackWindow();
         }
 
         internal static Totem TotemAt(float x, float z)

@@ -26,6 +26,16 @@ namespace TotemOfSongs.Tests
             return Host.Start(Folder);
         }
 
+        /// <summary>
+        /// Before the host starts: the config file as after the first run, so the soundtrack window stays shut
+        /// and does not take the game's input three seconds in.
+        /// </summary>
+        protected void WithoutSoundtrackWindow()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, "[Biomes]\nAskSoundtrack = false\n");
+        }
+
         /// <summary>Runs each line as the example's commands.</summary>
         protected void Run(params string[] lines)
         {
