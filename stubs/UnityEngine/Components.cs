@@ -46,7 +46,6 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public float spatialBlend;
         public int priority = 128;
-        public float minDistance = 1f;
         public float maxDistance = 500f;
 
         [NonSerialized] private bool m_playing, m_paused;
@@ -80,18 +79,6 @@ namespace UnityEngine
             m_since = Time.unscaledTime;
         }
         public void Stop() { m_playing = m_paused = false; m_at = 0f; }
-        public void Pause()
-        {
-            if (!m_playing || m_paused) return;
-            m_at = Now();
-            m_paused = true;
-        }
-        public void UnPause()
-        {
-            if (!m_paused) return;
-            m_paused = false;
-            m_since = Time.unscaledTime;
-        }
 
         internal override void OnEngineEnable() { if (playOnAwake) Play(); }
         internal override void OnEngineDisable() { Stop(); }
@@ -106,7 +93,6 @@ namespace UnityEngine
         public AnimatorControllerParameterType type;
     }
 
-    public partial class RuntimeAnimatorController : Object { }
 
     public partial struct AnimatorStateInfo
     {
@@ -116,7 +102,6 @@ namespace UnityEngine
 
     public partial class Animator : Behaviour
     {
-        public RuntimeAnimatorController runtimeAnimatorController;
         public AnimatorCullingMode cullingMode;
         public bool fireEvents = true;
         // Host-only: the tag the current state answers IsTag with (none: there is no controller).
@@ -161,7 +146,6 @@ namespace UnityEngine
         private bool m_enabled = true;
         public bool isTrigger;
         public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         // Only hits from outside the shape count, as the engine's ray casts do.
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
@@ -289,10 +273,6 @@ namespace UnityEngine
 
     public partial class Rigidbody : Component
     {
-        public float mass = 1f;
-        public bool useGravity = true;
-        public bool isKinematic;
-        public Vector3 velocity;
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
     }

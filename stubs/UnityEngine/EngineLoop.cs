@@ -1,4 +1,4 @@
-// Stand-in for the game engine: the frame loop, time, random numbers, logging, application, camera and physics queries.
+// Stand-in for the game engine: the frame loop, time, random numbers, logging, camera and physics queries.
 //
 // HOST-ONLY API (not part of the engine; a host such as the example or a test calls it):
 //   EngineLoop.Frame(deltaTime)    runs one frame: advances Time, then Start (once, before a script's first
@@ -8,7 +8,6 @@
 //   EngineLoop.FlushDestroyed()    carries out pending Destroy calls now (outside a frame); Object.Destroy only
 //                                  marks an object, which stays (== null false) until the frame ends.
 //   Random.InitState(seed)         seeds the engine's random numbers (they start seeded with 0).
-//   LayerMask.SetLayerName(i, name) names a layer (0 Default, 2 Ignore Raycast, 5 UI are named).
 using System;
 using System.Collections.Generic;
 
@@ -106,7 +105,6 @@ namespace UnityEngine
         {
             string text = message != null ? message.ToString() : "Null";
             Console.WriteLine(type == LogType.Log ? text : "[" + type + "] " + text);
-            Application.Raise(text, type);
         }
         public static void Log(object message) { Write(LogType.Log, message); }
         public static void LogWarning(object message) { Write(LogType.Warning, message); }
@@ -114,14 +112,6 @@ namespace UnityEngine
         public static void LogException(Exception e) { Write(LogType.Exception, e); }
     }
 
-    public static partial class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Raise(string text, LogType type) { logMessageReceived?.Invoke(text, "", type); }
-
-        public static bool isPlaying => true;
-    }
 
     public enum CursorLockMode { None, Locked, Confined }
 
@@ -154,13 +144,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) { return new LayerMask { value = v }; }
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int NameToLayer(string name) => Array.IndexOf(s_names, name);
-        public static int GetMask(params string[] names)
-        {
-            int m = 0;
-            foreach (string n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
-        public static void SetLayerName(int layer, string name) { s_names[layer] = name; }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -210,7 +193,6 @@ namespace UnityEngine
 
     public partial class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
 
         // The first enabled camera tagged MainCamera, or else the first enabled camera.
         public static Camera main

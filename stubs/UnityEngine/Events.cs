@@ -25,9 +25,6 @@ namespace UnityEngine.Events
             e.m_calls = new List<Delegate>(m_calls);
             return e;
         }
-        public void RemoveAllListeners() { m_calls.Clear(); }
-        // Host-only: how many runtime listeners are attached.
-        public int listenerCount => m_calls.Count;
         protected void Add(Delegate d) { if (d != null) m_calls.Add(d); }
         protected void Remove(Delegate d) { m_calls.Remove(d); }
         protected Delegate[] Calls() => m_calls.ToArray();
@@ -129,8 +126,6 @@ namespace UnityEngine.EventSystems
     {
         private static readonly List<EventSystem> s_systems = new List<EventSystem>();
         [NonSerialized] private GameObject m_selected;
-        public GameObject firstSelectedGameObject;
-        public bool sendNavigationEvents = true;
 
         public static EventSystem current
         {

@@ -216,7 +216,6 @@ namespace UnityEngine
             foreach (GameObject go in s_live) if (Alive(go) && go.activeInHierarchy && go.name == name) return go;
             return null;
         }
-        public void SendMessage(string method) { foreach (Component c in m_components.ToArray()) if (c is MonoBehaviour b) Behaviour.Send(b, method); }
     }
 
     public partial class Component : Object
@@ -346,6 +345,5 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        public static void print(object message) { Debug.Log(message); }
     }
 }

@@ -291,14 +291,4 @@ namespace UnityEngine
             return so;
         }
     }
-
-    public static partial class Resources
-    {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object
-        {
-            var l = new List<T>();
-            foreach (Object o in Object.Live(typeof(T), true)) l.Add((T)o);
-            return l.ToArray();
-        }
-    }
 }

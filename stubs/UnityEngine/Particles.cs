@@ -55,8 +55,6 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f) };
         public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f) };
 
-        public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
-
         // Each channel blended between the keys on either side of t.
         public Color Evaluate(float t)
         {
@@ -143,7 +141,6 @@ namespace UnityEngine
         // A system that does not loop stops emitting once its duration has run.
         public bool isEmitting => m_playing && m_emitting && (m_s.loop || Time.time - m_started < m_s.duration);
         public bool isPlaying => m_playing && (m_s.loop || Time.time - m_started < m_s.duration + m_s.startLifetime.constantMax);
-        public bool isStopped => !isPlaying;
 
         public void Play() { Play(true); }
         public void Play(bool withChildren)

@@ -73,7 +73,6 @@ namespace UnityEngine
         public string GetPropertyName(int index) => m_props[index];
         public int GetPropertyNameId(int index) => PropertyToID(m_props[index]);
         public ShaderPropertyType GetPropertyType(int index) => m_types[index];
-        public int FindPropertyIndex(string property) => m_props.IndexOf(property);
         internal bool Has(int id) => m_props.Exists(p => PropertyToID(p) == id);
     }
 
@@ -239,7 +238,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh;
         public Transform[] bones = new Transform[0];
-        public Transform rootBone;
         internal override Bounds? MeshBounds() => sharedMesh != null ? sharedMesh.bounds : (Bounds?)null;
     }
 
@@ -424,9 +422,7 @@ namespace UnityEngine
         public Color color = Color.white;
         public float intensity = 1f;
         public float range = 10f;
-        public LightShadows shadows;
     }
 
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
 }

@@ -17,8 +17,6 @@ namespace TMPro
 
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
 
     public partial class TMP_Asset : ScriptableObject { }
     public partial class TMP_FontAsset : TMP_Asset
@@ -33,7 +31,6 @@ namespace TMPro
         public Material fontSharedMaterial;
         public float fontSize = 36f;
         public bool enableAutoSizing;
-        public FontStyles fontStyle;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode;
@@ -46,7 +43,6 @@ namespace TMPro
             get { return textWrappingMode == TextWrappingModes.Normal || textWrappingMode == TextWrappingModes.PreserveWhitespace; }
             set { textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         }
-        public Material fontMaterial { get { return fontSharedMaterial; } set { fontSharedMaterial = value; } }
 
         // The text without its rich-text tags, as it reads on screen.
         public string GetParsedText() => richText ? Regex.Replace(m_text, "<[^>]*>", "") : m_text;

@@ -81,28 +81,11 @@ namespace UnityEngine
             if (colors == null || colors.Length != m_pixels.Length) throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
             Array.Copy(colors, m_pixels, colors.Length);
         }
-        public Color[] GetPixels()
-        {
-            Readable();
-            var c = new Color[m_pixels.Length];
-            for (int i = 0; i < c.Length; i++) c[i] = m_pixels[i];
-            return c;
-        }
         public void SetPixels(Color[] colors)
         {
             Readable();
             if (colors == null || colors.Length != m_pixels.Length) throw new ArgumentException("SetPixels called with invalid number of pixels in the array");
             for (int i = 0; i < colors.Length; i++) m_pixels[i] = colors[i];
-        }
-        public Color GetPixel(int x, int y)
-        {
-            Readable();
-            return m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
-        }
-        public void SetPixel(int x, int y, Color c)
-        {
-            Readable();
-            if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = c;
         }
 
         // Uploading changes nothing here; no longer readable keeps the pixels for Blit only.
@@ -113,8 +96,6 @@ namespace UnityEngine
             Readable();
             if (makeNoLongerReadable) m_readable = false;
         }
-
-        public bool Reinitialize(int width, int height) { Readable(); Resize(width, height); return true; }
 
         // Copies from the active render texture; its rect is in that texture's pixels, from the lower left.
         public void ReadPixels(Rect source, int destX, int destY) { ReadPixels(source, destX, destY, true); }
@@ -175,7 +156,6 @@ namespace UnityEngine
         }
 
         public bool Create() => true;
-        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)

@@ -12,11 +12,8 @@ namespace UnityEngine
     public sealed partial class Canvas : Behaviour
     {
         public RenderMode renderMode;
-        public Camera worldCamera;
         public int sortingOrder;
-        public float scaleFactor = 1f;
 
-        public bool isRootCanvas => rootCanvas == this;
         // The topmost canvas above this one, or this one.
         public Canvas rootCanvas
         {
@@ -37,7 +34,6 @@ namespace UnityEngine
     {
         public float alpha = 1f;
         public bool interactable = true;
-        public bool blocksRaycasts = true;
         public bool ignoreParentGroups;
     }
 }
@@ -62,7 +58,6 @@ namespace UnityEngine.UI
 
     public abstract partial class MaskableGraphic : Graphic
     {
-        public bool maskable = true;
     }
 
     public partial class Image : MaskableGraphic
@@ -74,7 +69,6 @@ namespace UnityEngine.UI
         public Type type;
         public bool preserveAspect;
         public bool fillCenter = true;
-        public float fillAmount = 1f;
         public float pixelsPerUnitMultiplier = 1f;
         public override Texture mainTexture => (overrideSprite ?? sprite)?.texture;
     }
@@ -86,8 +80,6 @@ namespace UnityEngine.UI
         [Flags]
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode;
-        public bool wrapAround;
-        public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
@@ -113,9 +105,6 @@ namespace UnityEngine.UI
             }
         }
         public Image image { get { return targetGraphic as Image; } set { targetGraphic = value; } }
-        // Host-only views of the pointer and the selection.
-        public bool isPointerInside => m_pointerInside;
-        public bool isSelected => m_selected;
 
         public virtual bool IsInteractable()
         {
@@ -162,10 +151,8 @@ namespace UnityEngine.UI
 
     public partial class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
-        public enum ToggleTransition { None, Fade }
         [Serializable] public partial class ToggleEvent : UnityEvent<bool> { }
 
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
         public Graphic graphic;
         public ToggleEvent onValueChanged = new ToggleEvent();
         // Groups are not run: a toggle switches on its own.
@@ -192,7 +179,6 @@ namespace UnityEngine.UI
 
     public partial class ToggleGroup : UIBehaviour
     {
-        public bool allowSwitchOff;
     }
 
     public partial class Slider : Selectable
@@ -223,13 +209,9 @@ namespace UnityEngine.UI
 
     public partial class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
     }
 
     public partial class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout;
-        public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f, flexibleWidth = -1f, flexibleHeight = -1f;
     }
 }

@@ -172,8 +172,6 @@ public class Player : Humanoid
 
     // ---- Hover and use ----
 
-    public GameObject GetHoverObject() { return m_hovering; }
-
     public string HoverText()
     {
         Hoverable h = m_hovering != null ? Up<Hoverable>(m_hovering) : null;

@@ -88,7 +88,6 @@ public class Minimap : MonoBehaviour
         return pin;
     }
 
-    public void RemovePin(PinData pin) { m_pins.Remove(pin); }
 }
 
 public class InventoryGui : MonoBehaviour

@@ -27,7 +27,6 @@ public struct ZDOID : IEquatable<ZDOID>
         ID = id;
     }
 
-    public bool IsNone() { return UserID == 0L && ID == 0u; }
     public bool Equals(ZDOID o) { return UserID == o.UserID && ID == o.ID; }
     public override bool Equals(object o) { return o is ZDOID z && Equals(z); }
     public override int GetHashCode() { return UserID.GetHashCode() ^ (int)ID; }
@@ -89,7 +88,6 @@ public class ZDO
     public bool IsOwner() { return m_owner == ZDOMan.SessionID; }
 
     public Vector3 GetPosition() { return m_position; }
-    public void SetPosition(Vector3 pos) { m_position = pos; }
     public Quaternion GetRotation() { return m_rotation; }
     public void SetRotation(Quaternion rot) { m_rotation = rot; }
 

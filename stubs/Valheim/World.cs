@@ -186,8 +186,6 @@ public class EnvMan : MonoBehaviour
         return f < 0.25f || f > 0.75f;
     }
 
-    public float GetDayFraction() { return m_dayFraction; }
-
     public void SetDayFraction(float fraction) { m_dayFraction = Mathf.Repeat(fraction, 1f); }
 
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
@@ -281,7 +279,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name); }
     public void SetGlobalKey(string name) { m_globalKeys.Add(name); }
     public void RemoveGlobalKey(string name) { m_globalKeys.Remove(name); }
-    public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
 }
 
 [Serializable]
