@@ -1,4 +1,3 @@
-using System.IO;
 using TALTATO.TotemOfSongs;
 using UnityEngine;
 using Xunit;
