@@ -42,9 +42,12 @@ internal static class TotemPiece
 			return;
 		}
 
-		// The prefab is built once and reused across scenes; only the lists it joins are refilled.
+		// The prefab is built once and reused across scenes; only its cost and the lists it joins
+		// are refilled.
 		if (s_prefab == null)
 			s_prefab = Build(ward);
+		else if (s_prefab.GetComponent<Piece>() != null)
+			s_prefab.GetComponent<Piece>().m_resources = Cost();
 		if (!scene.m_prefabs.Contains(s_prefab))
 			scene.m_prefabs.Add(s_prefab);
 		// Also indexes the prefab by the stable hash of its name so lookups by hash find it, not

@@ -65,6 +65,28 @@ namespace TotemOfSongs.Tests
             Assert.Null(loaded.GetComponent<PrivateArea>());
         }
 
+        // A second world load brings a new ObjectDB with new item instances; the reused piece costs those.
+        [Fact]
+        public void Piece_AfterANewObjectDB_CostsItsItems()
+        {
+            _ = Host;
+            ObjectDB old = ObjectDB.instance;
+            var dbObject = new GameObject("ObjectDB");
+            dbObject.SetActive(false);
+            ObjectDB db = dbObject.AddComponent<ObjectDB>();
+            foreach (GameObject item in old.m_items)
+            {
+                GameObject copy = Object.Instantiate(item);
+                copy.name = item.name;
+                db.m_items.Add(copy);
+            }
+            Object.DestroyImmediate(old.gameObject);
+            dbObject.SetActive(true);
+
+            Piece piece = ZNetScene.instance.GetPrefab(Totem.PrefabName).GetComponent<Piece>();
+            Assert.Same(db.GetItemPrefab("Stone").GetComponent<ItemDrop>(), piece.m_resources[0].m_resItem);
+        }
+
         [Theory]
         [InlineData(true, true, false, true)]    // own bed near, in a shelter, no other home: the home
         [InlineData(true, false, false, false)]  // not in a shelter
