@@ -46,6 +46,8 @@ namespace TALTATO.TotemOfSongs
     // only when it has changed.
     uint m_idleRev = uint.MaxValue;
     readonly List<Renderer> m_glowOnly = new List<Renderer>();
+    // The renderers' own material copies, which Unity leaves behind with their renderers.
+    readonly List<Material> m_copies = new List<Material>();
 
     GameObject m_glow;
     GameObject m_marker;
@@ -308,6 +310,7 @@ namespace TALTATO.TotemOfSongs
     void OnDestroy()
     {
       All.Remove(this);
+      foreach (Material m in m_copies) Destroy(m);
     }
 
     // Twice a second, and only when the ZDO has changed: recheck, keep the raven
@@ -418,6 +421,7 @@ namespace TALTATO.TotemOfSongs
         if (r == null || r is ParticleSystemRenderer) continue;
 
         Material[] list = r.materials;
+        m_copies.AddRange(list);
         // A renderer counts as glow-only when it has materials and every non-null one is a "Glow"
         // material. Any other material clears the flag.
         bool glowOnly = list.Length > 0;

@@ -18,6 +18,9 @@ namespace TALTATO.TotemOfSongs
 
         private readonly Glows m_glows = new Glows(true);
 
+        // The renderers' own material copies, which Unity leaves behind with their renderers.
+        private readonly System.Collections.Generic.List<Material> m_copies = new System.Collections.Generic.List<Material>();
+
         private float m_light = 1f;
 
         private Animator m_anim;
@@ -367,8 +370,10 @@ namespace TALTATO.TotemOfSongs
                     continue;
                 }
                 // Renderer.materials gives this renderer its own material copies, so tinting
-                // leaves the shared ones alone.
-                foreach (Material m in r.materials)
+                // leaves the shared ones alone; they are destroyed with the bird.
+                Material[] copies = r.materials;
+                m_copies.AddRange(copies);
+                foreach (Material m in copies)
                 {
                     if (m == null)
                     {
@@ -537,6 +542,14 @@ namespace TALTATO.TotemOfSongs
                 return;
             }
             gameObject.SetActive(false);
+        }
+
+        private void OnDestroy()
+        {
+            foreach (Material m in m_copies)
+            {
+                UnityEngine.Object.Destroy(m);
+            }
         }
 
         // Whether the base layer is in a state with the tag, and not in transition.
