@@ -82,7 +82,7 @@ namespace TALTATO.TotemOfSongs
     const string SparkName = "spar";
     const float NoteSize = 0.18f;
     const float NoteTilt = 15f; // degrees, either way
-    const int NoteTex = 64;
+    const int NoteTexSize = 64;
     const float BuiltFor = 5f;
 
     // The vanilla guardian stone on the statue, washed out so the gold reads.
@@ -127,19 +127,18 @@ namespace TALTATO.TotemOfSongs
       // A nail or a hoe landing before Start runs would read the old prefab and
       // throw away the totem's saved settings, its level and the zone beside it.
       // Start does the same but loses that race, so the conversion lives here.
-      if (m_nview.IsOwner() && zdo.GetPrefab() == (PrefabName).GetStableHashCode())
+      if (m_nview.IsOwner() && zdo.GetPrefab() == PrefabName.GetStableHashCode())
       {
         zdo.SetPrefab(WardPrefab.GetStableHashCode());
         zdo.Set(KMark, true);
         // The build time lets JustBuilt tell a freshly placed totem from one loaded from the save.
         if (ZNet.instance != null) zdo.Set(KBuilt, ZNet.instance.GetTime().Ticks);
 
-        Player p = Player.m_localPlayer;
         // The kind is fixed at build: a home only if the builder is cozy here and no other home is
         // near or in the same home zone; otherwise standard.
-        zdo.Set(KKind, Cozy(p) && OtherHome() == null ? KindHome : KindStandard);
+        zdo.Set(KKind, Cozy(Player.m_localPlayer) && OtherHome() == null ? KindHome : KindStandard);
         zdo.Set(KVolume, NewVolume);
-        zdo.Set(KPlays, 1);
+        zdo.Set(KPlays, (int)HomePlays.Always);
         // m_placedHere is set only on the client that converts the prefab, so only that client
         // switches off neighbours in Start.
         m_built = m_placedHere = true;
@@ -452,8 +451,7 @@ namespace TALTATO.TotemOfSongs
 
             if (m.HasProperty(ColorId))
             {
-              Color c          = m.GetColor(ColorId);
-              m.SetColor(ColorId, new Color(StatueGrey, StatueGrey, StatueGrey, c.a));
+              m.SetColor(ColorId, new Color(StatueGrey, StatueGrey, StatueGrey, m.GetColor(ColorId).a));
             }
           }
         }
@@ -506,7 +504,7 @@ namespace TALTATO.TotemOfSongs
             catch (System.Exception e) { if (Plugin.Instance != null) Plugin.Instance.Warn("totem notes", e); }
           }
         }
-        else { ParticleSystemRenderer ignore                                      = ps.GetComponent<ParticleSystemRenderer>(); if (ignore != null) ignore.enabled = false; }
+        else { ParticleSystemRenderer haloRenderer = ps.GetComponent<ParticleSystemRenderer>(); if (haloRenderer != null) haloRenderer.enabled = false; }
       }
     }
 
@@ -520,7 +518,7 @@ namespace TALTATO.TotemOfSongs
       if (r == null) return;
       if (Plugin.Instance != null && Plugin.Instance.LogTotem) LogSpark(ps, r);
 
-      Texture2D note = Quaver.Texture(new Color32(255, 255, 255, 255), NoteTex, true);
+      Texture2D note = Quaver.Texture(new Color32(255, 255, 255, 255), NoteTexSize, true);
       if (note == null) return;
 
       Material m = r.material;
@@ -637,7 +635,7 @@ namespace TALTATO.TotemOfSongs
 
       Ray ray = new Ray(cam.transform.position, cam.transform.forward);
       float nearest = float.MaxValue;
-      float onHit = 0f;
+      float hitY = 0f;
 
       foreach (Collider c in m_colliders)
       {
@@ -650,11 +648,11 @@ namespace TALTATO.TotemOfSongs
         if (hit.distance >= nearest) continue;
 
         nearest = hit.distance;
-        onHit = hit.point.y;
+        hitY = hit.point.y;
       }
 
       // The aim must hit within 50 m, at or above the crown height.
-      return nearest < float.MaxValue && onHit >= m_crownY;
+      return nearest < float.MaxValue && hitY >= m_crownY;
     }
 
     // Held while aiming at the crown: makes this totem the home and demotes any
@@ -931,15 +929,13 @@ namespace TALTATO.TotemOfSongs
     {
       try
       {
-        Totem t = this;
-
         // On a home, or when not aiming at the crown, the normal switch and menu handling runs; a
         // held press on a standard totem's crown calls the raven.
         if (IsHome || !AimOnCrown())
-          TotemHold.OnInteract(t, user, hold, alt);
+          TotemHold.OnInteract(this, user, hold, alt);
         else
           TotemHold.Press(m_crown, user, hold, alt, null,
-            () => t.CallCrow(Player.m_localPlayer));
+            () => CallCrow(Player.m_localPlayer));
       }
       catch (System.Exception e) { if (Plugin.Instance != null) Plugin.Instance.Warn("totem", e); }
 
@@ -957,7 +953,7 @@ namespace TALTATO.TotemOfSongs
       Totem homeNear  = null;
       Totem otherNear = null;
       Totem homeInZone = null;
-      float d = float.MaxValue, e = float.MaxValue, z = float.MaxValue;
+      float homeNearDist = float.MaxValue, otherNearDist = float.MaxValue, homeInZoneDist = float.MaxValue;
 
       foreach (Totem t in All)
       {
@@ -970,16 +966,16 @@ namespace TALTATO.TotemOfSongs
         {
           if (dist <= t.Volume)
           {
-            if (dist < d) { d = dist; homeNear = t; }
+            if (dist < homeNearDist) { homeNearDist = dist; homeNear = t; }
           }
           else if (zone && Utils.DistanceXZ(tp, center) <= zoneRadius)
           {
-            if (dist < z) { z = dist; homeInZone = t; }
+            if (dist < homeInZoneDist) { homeInZoneDist = dist; homeInZone = t; }
           }
         }
-        else if (dist <= t.Volume && dist < e)
+        else if (dist <= t.Volume && dist < otherNearDist)
         {
-          e = dist;
+          otherNearDist = dist;
           otherNear = t;
         }
       }

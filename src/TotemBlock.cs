@@ -18,17 +18,17 @@ internal static class PlacementGhost_Patch
 	{
 		try
 		{
-			var ghost = Refl.PlacementGhost(__instance, out bool freeze);
+			var ghost = Refl.PlacementGhost(__instance, out bool valid);
 			// Reads the ghost and a flag from the player; when the flag is false or there is no
 			// ghost, nothing is checked.
-			if (ghost == null || !freeze)
+			if (ghost == null || !valid)
 				return;
 			// The prefab-name lookup is cached per ghost object and redone only when the ghost
 			// changes.
 			if (ghost != s_ghost)
 			{
 				s_ghost = ghost;
-				s_isTotem = Utils.GetPrefabName(ghost) == "taltato_totemofsongs";
+				s_isTotem = Utils.GetPrefabName(ghost) == Totem.PrefabName;
 			}
 			if (!s_isTotem || Totem.HomeVolumeAt(ghost.transform.position) == null)
 				return;

@@ -27,7 +27,7 @@ internal static class TotemPiece
 		if (scene == null || db == null || db.m_items.Count == 0)
 			return;
 
-		var ward = scene.GetPrefab("guard_stone");
+		var ward = scene.GetPrefab(Totem.WardPrefab);
 		var hammer = db.GetItemPrefab("Hammer");
 		var drop = hammer != null ? hammer.GetComponent<ItemDrop>() : null;
 		var table = drop != null ? drop.m_itemData.m_shared.m_buildPieces : null;
@@ -54,7 +54,7 @@ internal static class TotemPiece
 		// just the prefab list.
 		var named = Refl.NamedPrefabs(scene);
 		if (named != null)
-			named[StringExtensionMethods.GetStableHashCode("taltato_totemofsongs")] = s_prefab;
+			named[StringExtensionMethods.GetStableHashCode(Totem.PrefabName)] = s_prefab;
 		if (!table.m_pieces.Contains(s_prefab))
 			table.m_pieces.Add(s_prefab);
 	}
@@ -98,7 +98,7 @@ internal static class TotemPiece
 		}
 
 		var go = UnityEngine.Object.Instantiate(ward, s_holder, false);
-		go.name = "taltato_totemofsongs";
+		go.name = Totem.PrefabName;
 
 		var area = go.GetComponent<PrivateArea>();
 		if (area != null)
@@ -120,8 +120,8 @@ internal static class TotemPiece
 		var piece = go.GetComponent<Piece>();
 		if (piece != null)
 		{
-			piece.m_name = "Totem of Songs";
-			piece.m_description = "Plays your home's music around it. Hold Use for the music menu.";
+			piece.m_name = Totem.Name;
+			piece.m_description = Totem.Desc;
 			piece.m_resources = Cost();
 		}
 		return go;
