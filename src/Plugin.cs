@@ -241,7 +241,7 @@ namespace TALTATO.TotemOfSongs
                 // Rebuilt from scratch only when a different world is loaded
                 _ost.StopNow();
                 _amb.StopNow();
-                _catalog = new OstCatalog((Action<string>)(s => Logger.LogWarning(s)));
+                _catalog = new OstCatalog(s => Logger.LogWarning(s));
                 _catalog.Begin(ZoneSystem.instance);
             }
             if (!_catalog.Done && Player.m_localPlayer != null)
@@ -559,7 +559,7 @@ namespace TALTATO.TotemOfSongs
             {
                 return;
             }
-            _amb.Play(base.gameObject, track, clip);
+            _amb.Play(gameObject, track, clip);
             _ambKey = key;
         }
 
@@ -687,7 +687,7 @@ namespace TALTATO.TotemOfSongs
         {
             foreach (OstCatalog.Entry e in _catalog.Entries)
             {
-                if (string.Equals(e.Clip, "HomeBase", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(e.Clip, OstCatalog.GameHomeClip, StringComparison.OrdinalIgnoreCase))
                 {
                     return e.Track;
                 }
@@ -961,8 +961,8 @@ namespace TALTATO.TotemOfSongs
                     }
                 }
             }
-            // An id not in the catalog, or a catalog that is not ready, gives biome value 0.
-            return 0;
+            // An id not in the catalog, or a catalog that is not ready, gives Biome.None.
+            return Heightmap.Biome.None;
         }
 
         internal static string HomeName(Vector3 pos)
@@ -1280,10 +1280,10 @@ namespace TALTATO.TotemOfSongs
             }
             _engaged.Clear();
             _strongEngaged = false;
-            int n2 = 0;
+            int count = 0;
             // Distances are compared squared: a 30 m range gives 900.
             float range2 = _range.Value * _range.Value;
-            Vector3 p2 = p.transform.position;
+            Vector3 playerPos = p.transform.position;
             foreach (BaseAI ai in BaseAI.BaseAIInstances)
             {
                 // Only alerted enemies of the player count.
@@ -1297,9 +1297,9 @@ namespace TALTATO.TotemOfSongs
                     continue;
                 }
                 Vector3 pos = ai.transform.position;
-                float dx = pos.x - p2.x;
-                float dy = pos.y - p2.y;
-                float dz = pos.z - p2.z;
+                float dx = pos.x - playerPos.x;
+                float dy = pos.y - playerPos.y;
+                float dz = pos.z - playerPos.z;
                 if (dx * dx + dy * dy + dz * dz > range2)
                 {
                     continue;
@@ -1322,14 +1322,14 @@ namespace TALTATO.TotemOfSongs
                 {
                     _strongEngaged = true;
                 }
-                n2++;
+                count++;
                 // The first huge creature whose boss is not beaten is reported.
                 if (huge == null && _huge.Contains(name) && !IsRetired(p, name))
                 {
                     huge = name;
                 }
             }
-            return n2;
+            return count;
         }
 
         private string _forcedMusic;
@@ -1603,7 +1603,7 @@ namespace TALTATO.TotemOfSongs
             }
             // Home music stops at once instead of fading, so it never mixes with combat music.
             _amb.StopNow();
-            _ost.Play(base.gameObject, track, clip);
+            _ost.Play(gameObject, track, clip);
             _calmTimer = 0f;
         }
 
