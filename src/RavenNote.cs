@@ -13,7 +13,7 @@ namespace TALTATO.TotemOfSongs
     internal static class RavenNote
     {
         // The side of the note as a share of the distance from the hip to the neck.
-        private const float Height = 0.3f;
+        private const float Side = 0.3f;
 
         // How far below the middle of the harness front the ray is cast, as a share of the note's side.
         private const float Lower = 0.3f;
@@ -184,8 +184,8 @@ namespace TALTATO.TotemOfSongs
             forward.Normalize();
 
             // The middle of the part of the harness that faces forward.
-            Vector3 top = Vector3.zero;
-            int ontop = 0;
+            Vector3 front = Vector3.zero;
+            int frontCount = 0;
             foreach (int v in harness)
             {
                 // Only harness vertices facing forward by more than 0.3 in cosine, about 73
@@ -194,10 +194,10 @@ namespace TALTATO.TotemOfSongs
                 {
                     continue;
                 }
-                top += pos[v];
-                ontop++;
+                front += pos[v];
+                frontCount++;
             }
-            if (ontop == 0)
+            if (frontCount == 0)
             {
                 if (log)
                 {
@@ -205,18 +205,18 @@ namespace TALTATO.TotemOfSongs
                 }
                 return null;
             }
-            top /= ontop;
+            front /= frontCount;
 
             // With hip and neck 1 m apart, the note is 0.3 m on a side and the ray starts 0.09 m
             // below the harness front.
-            float width = Height * Vector3.Distance(hipP, neckP);
+            float width = Side * Vector3.Distance(hipP, neckP);
 
             // Cast back from well in front of the bird, a little below the harness, to find the chest.
             Vector3 seated;
             Vector3 seatedN;
             // The ray starts 10 units out front, so the whole bird lies between its origin and the
             // chest.
-            if (!Cast(top + Vector3.down * (Lower * width) + forward * 10f, -forward, pos, nrm, tris, neckW,
+            if (!Cast(front + Vector3.down * (Lower * width) + forward * 10f, -forward, pos, nrm, tris, neckW,
                 out seated, out seatedN))
             {
                 if (log)
@@ -247,7 +247,7 @@ namespace TALTATO.TotemOfSongs
             List<int> used = new List<int>();
             List<int> panel = new List<int>();
             List<Vector2> uvs = new List<Vector2>();
-            float dipped = 0f;
+            float neckSum = 0f;
             for (int i = 0; i + 2 < tris.Length; i += 3)
             {
                 int p = tris[i];
@@ -301,7 +301,7 @@ namespace TALTATO.TotemOfSongs
                         nv = vertices.Length + used.Count;
                         renumber[v] = nv;
                         used.Add(v);
-                        dipped += neckW[v];
+                        neckSum += neckW[v];
                         Vector3 c = pos[v] - seated;
                         // UVs put the hit point at (0.5, 0.5) and one note side across the whole
                         // range.
@@ -314,13 +314,13 @@ namespace TALTATO.TotemOfSongs
 
             if (log)
             {
-                Plugin.Instance.LogInfo("[totem] raven note: harness front " + ontop + " vertices, "
-                    + (top.y - hipP.y).ToString("0.000") + " m over the hip (neck "
+                Plugin.Instance.LogInfo("[totem] raven note: harness front " + frontCount + " vertices, "
+                    + (front.y - hipP.y).ToString("0.000") + " m over the hip (neck "
                     + (neckP.y - hipP.y).ToString("0.000") + "); chest at " + (seated.y - hipP.y).ToString("0.000")
                     + " m, facing " + Vector3.Angle(seatedN, forward).ToString("0")
                     + "° from the front, body " + Vector3.Angle(toNeck, Vector3.up).ToString("0") + "° from upright; "
                     + (panel.Count / 3) + " triangles, note " + width.ToString("0.000") + " m, neck weight "
-                    + (used.Count > 0 ? dipped / used.Count : 0f).ToString("0.00"));
+                    + (used.Count > 0 ? neckSum / used.Count : 0f).ToString("0.00"));
             }
             if (panel.Count == 0)
             {
@@ -330,8 +330,8 @@ namespace TALTATO.TotemOfSongs
             Mesh m = UnityEngine.Object.Instantiate(mesh);
             m.name = mesh.name + "_taltato_note";
 
-            List<Vector3> v3 = new List<Vector3>(vertices);
-            List<Vector3> nn = new List<Vector3>(normals);
+            List<Vector3> vertexList = new List<Vector3>(vertices);
+            List<Vector3> normalList = new List<Vector3>(normals);
             List<Vector2> uv = new List<Vector2>();
             mesh.GetUVs(0, uv);
             // Every vertex stream must keep one entry per vertex, so a mesh without a full first
@@ -347,26 +347,26 @@ namespace TALTATO.TotemOfSongs
                 int j = used[i];
                 // The lift is divided by the skinned normal's length, so it comes out at Lift once
                 // posed.
-                v3.Add(vertices[j] + normals[j] * (nrmLen[j] > 1e-6f ? Lift / nrmLen[j] : 0f));
-                nn.Add(normals[j]);
+                vertexList.Add(vertices[j] + normals[j] * (nrmLen[j] > 1e-6f ? Lift / nrmLen[j] : 0f));
+                normalList.Add(normals[j]);
                 uv.Add(uvs[i]);
                 // The copies keep their source's bone weights, so the patch moves with the chest
                 // it was cut from.
                 weight.Add(weights[j]);
             }
-            m.SetVertices(v3);
-            m.SetNormals(nn);
+            m.SetVertices(vertexList);
+            m.SetNormals(normalList);
             m.SetUVs(0, uv);
 
-            Vector4[] vec4 = mesh.tangents;
-            if (vec4.Length == vertices.Length)
+            Vector4[] tangents = mesh.tangents;
+            if (tangents.Length == vertices.Length)
             {
-                List<Vector4> vec4list = new List<Vector4>(vec4);
+                List<Vector4> tangentList = new List<Vector4>(tangents);
                 foreach (int j in used)
                 {
-                    vec4list.Add(vec4[j]);
+                    tangentList.Add(tangents[j]);
                 }
-                m.SetTangents(vec4list);
+                m.SetTangents(tangentList);
             }
             // Any further UV sets and colours are copied for the new vertices too, so every stream keeps one
             // entry per vertex.

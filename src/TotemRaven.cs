@@ -37,7 +37,7 @@ namespace TALTATO.TotemOfSongs
                 return s_hugin;
             }
 
-            GameObject gs = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("guard_stone") : null;
+            GameObject gs = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Totem.WardPrefab) : null;
             var guide = gs != null ? gs.GetComponentInChildren<GuidePoint>(true) : null;
             if (guide == null || guide.m_ravenPrefab == null)
             {
@@ -68,17 +68,17 @@ namespace TALTATO.TotemOfSongs
             seat.transform.position = top;
 
             // The bird is copied from the guard stone's own model, placed where it stands there, scaled down.
-            Transform hr = hugin.transform;
-            Transform m = hugin.m_visual.transform;
+            Transform root = hugin.transform;
+            Transform visual = hugin.m_visual.transform;
             var bird = UnityEngine.Object.Instantiate(hugin.m_visual, seat.transform, false);
             // The offset from the raven's root to its visual is taken into the root's own frame
             // and halved, so the bird keeps its pose relative to the seat whatever way the guard
             // stone faced.
-            bird.transform.localPosition = Quaternion.Inverse(hr.rotation) * (m.position - hr.position) * Size;
-            bird.transform.localRotation = Quaternion.Inverse(hr.rotation) * m.rotation;
+            bird.transform.localPosition = Quaternion.Inverse(root.rotation) * (visual.position - root.position) * Size;
+            bird.transform.localRotation = Quaternion.Inverse(root.rotation) * visual.rotation;
             // lossyScale carries any parent scaling of the visual into the copy, since the copy
             // sits directly under the seat.
-            bird.transform.localScale = m.lossyScale * Size;
+            bird.transform.localScale = visual.lossyScale * Size;
 
             // Copied scripts and sounds are removed at once, so none of the raven's own behaviour
             // or audio starts on the copy.
@@ -92,30 +92,30 @@ namespace TALTATO.TotemOfSongs
             }
 
             // The model's colliders become hover targets for the totem; without a totem they are removed.
-            var totem_ = totem.GetComponent<Totem>();
+            var owner = totem.GetComponent<Totem>();
             Collider[] ownColliders = bird.GetComponentsInChildren<Collider>(true);
             foreach (Collider c in ownColliders)
             {
-                if (totem_ == null)
+                if (owner == null)
                 {
                     UnityEngine.Object.DestroyImmediate(c);
                     continue;
                 }
                 var crow = c.gameObject.AddComponent<TotemCrow>();
-                crow.Totem = totem_;
+                crow.Totem = owner;
             }
 
             // Without colliders in the model, the raven's other colliders are copied, scaled down.
-            if (totem_ != null && ownColliders.Length == 0)
+            if (owner != null && ownColliders.Length == 0)
             {
                 // Colliders on the raven outside its visual are copied, because the visual itself
                 // had none to hover.
                 foreach (Collider c in hugin.GetComponentsInChildren<Collider>(true))
                 {
                     // Not those of the visual itself.
-                    if (!c.transform.IsChildOf(m))
+                    if (!c.transform.IsChildOf(visual))
                     {
-                        CopyCollider(c, hr, seat.transform, totem_);
+                        CopyCollider(c, root, seat.transform, owner);
                     }
                 }
             }
@@ -141,7 +141,7 @@ namespace TALTATO.TotemOfSongs
             }
 
             // The exclamation mark is hidden.
-            string excl = hugin.m_exclamation != null ? Totem.PathUnder(hugin.m_exclamation.transform, m) : null;
+            string excl = hugin.m_exclamation != null ? Totem.PathUnder(hugin.m_exclamation.transform, visual) : null;
             Transform em = !string.IsNullOrEmpty(excl) ? bird.transform.Find(excl) : null;
             if (em != null)
             {
@@ -677,7 +677,7 @@ namespace TALTATO.TotemOfSongs
                     }
                     for (int i = 0; i < m.shader.GetPropertyCount(); i++)
                     {
-                        if (m.shader.GetPropertyType(i) != UnityEngine.Rendering.ShaderPropertyType.Texture)
+                        if (m.shader.GetPropertyType(i) != ShaderPropertyType.Texture)
                         {
                             continue;
                         }
