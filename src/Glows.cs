@@ -100,8 +100,8 @@ namespace TALTATO.TotemOfSongs
 			for (int i = 0; i < m_lights.Count; ++i)
 			{
 				if (!m_lights[i]) continue;
-				Color orig = c ?? m_lightColors[i];
-				m_lights[i].color = new Color(orig.r * light, orig.g * light, orig.b * light, orig.a);
+				Color baseColor = c ?? m_lightColors[i];
+				m_lights[i].color = new Color(baseColor.r * light, baseColor.g * light, baseColor.b * light, baseColor.a);
 			}
 			for (int i = 0; i < m_particles.Count; ++i)
 			{

@@ -100,10 +100,10 @@ internal class OstCatalog
         public string Location;
     }
 
-    private static OstCatalog.Row R(
+    private static Row R(
         Heightmap.Biome b, string clip, string shortTitle, string title, string where, string unlock,
         string icon, string location = null) =>
-        new OstCatalog.Row
+        new Row
         {
             Biome = b, Clip = clip, Short = shortTitle, Title = title, Where = where,
             Unlock = unlock, Icon = icon, Location = location
@@ -520,7 +520,7 @@ internal class OstCatalog
                 BiomeMusic[env.m_biome] = track;
         }
 
-        foreach (KeyValuePair<string, List<string>> kv in ParseMap(OstCatalog.BiomeCombatMusic))
+        foreach (KeyValuePair<string, List<string>> kv in ParseMap(BiomeCombatMusic))
         {
             Heightmap.Biome biome;
             if (!TryBiome(kv.Key, out biome))
@@ -551,7 +551,7 @@ internal class OstCatalog
 
         // Chest keys are kept in _chestKeys because Conds later reads them for "hildir:" unlocks,
         // and that happens after Build has returned.
-        Dictionary<string, string> keys = _chestKeys = OstCatalog.HildirChestKeys();
+        Dictionary<string, string> keys = _chestKeys = HildirChestKeys();
         foreach (KeyValuePair<string, List<string>> kv in ParseMap(HildirMusic))
         {
             foreach (string n in kv.Value)
@@ -588,9 +588,9 @@ internal class OstCatalog
             }
         }
 
-        MistNight = MusicTrack(OstCatalog.MistNightMusic, "mistlands night");
+        MistNight = MusicTrack(MistNightMusic, "mistlands night");
         if (MistNight == null)
-            _log("mistlands night: music '" + OstCatalog.MistNightMusic + "' not found");
+            _log("mistlands night: music '" + MistNightMusic + "' not found");
 
         BuildEntries();
     }
@@ -620,12 +620,12 @@ internal class OstCatalog
                     _byClip[t.Clips[0].name] = t;
         }
 
-        foreach (KeyValuePair<Heightmap.Biome, string> kv in OstCatalog.BiomeEnemy)
+        foreach (KeyValuePair<Heightmap.Biome, string> kv in BiomeEnemy)
         {
             Sprite icon = null;
             foreach (string sp in kv.Value.Split('|'))
             {
-                if ((icon = TrophyIcon(OstCatalog.Creature(sp.Trim()))) != null)
+                if ((icon = TrophyIcon(Creature(sp.Trim()))) != null)
                     break;
             }
 
@@ -682,7 +682,7 @@ internal class OstCatalog
                 // A Hildir track is listed under the biome its chest maps to in HildirBiome.
                 // Chests missing from that map never produce an entry.
                 if (_hildirChest.TryGetValue(kv.Value, out chest) && HildirBiome.TryGetValue(chest, out hb) && hb == b)
-                    AddEntry(ids, clips, b, kv.Value, OstCatalog.KeyConds(new List<string> { kv.Key }), Prettify(kv.Value.Name), "Plays in one of Hildir's quest dungeons.");
+                    AddEntry(ids, clips, b, kv.Value, KeyConds(new List<string> { kv.Key }), Prettify(kv.Value.Name), "Plays in one of Hildir's quest dungeons.");
             }
 
             List<KeyValuePair<string, Track>> bosses;
@@ -697,7 +697,7 @@ internal class OstCatalog
                         fight = Prettify(kv.Value.Name);
                     Sprite icon;
                     _bossIcons.TryGetValue(kv.Value, out icon);
-                    AddEntry(ids, clips, b, kv.Value, OstCatalog.KeyConds(new List<string> { kv.Key }), fight, "The fight against " + fight + ".", icon);
+                    AddEntry(ids, clips, b, kv.Value, KeyConds(new List<string> { kv.Key }), fight, "The fight against " + fight + ".", icon);
                 }
             }
         }
@@ -810,7 +810,7 @@ internal class OstCatalog
             switch (k)
             {
                 case "biome":
-                    l.Add(OstCatalog.BiomeCond(row.Biome));
+                    l.Add(BiomeCond(row.Biome));
                     break;
                 case "always":
                     l.Add(new Cond { Kind = CondKind.Always, Value = "" });
@@ -825,28 +825,28 @@ internal class OstCatalog
                         l.Add(new Cond { Kind = CondKind.Key, Value = key });
                     break;
                 case "item":
-                    key = OstCatalog.ItemName(v);
+                    key = ItemName(v);
                     if (key != null)
                         l.Add(new Cond { Kind = CondKind.Material, Value = key });
                     break;
                 case "recipe":
-                    key = OstCatalog.ItemName(v);
+                    key = ItemName(v);
                     if (key != null)
                         l.Add(new Cond { Kind = CondKind.Recipe, Value = key });
                     break;
                 case "piece":
-                    key = OstCatalog.PieceName(v);
+                    key = PieceName(v);
                     if (key != null)
                         l.Add(new Cond { Kind = CondKind.Recipe, Value = key });
                     break;
                 case "uses":
                     // "uses:" can add many conditions, one per recipe or piece that needs the
                     // item, or none at all.
-                    foreach (string n in OstCatalog.UsedBy(v))
+                    foreach (string n in UsedBy(v))
                         l.Add(new Cond { Kind = CondKind.Recipe, Value = n });
                     break;
                 case "trader":
-                    foreach (ItemDrop d in OstCatalog.TraderItems(v))
+                    foreach (ItemDrop d in TraderItems(v))
                         if (d.m_itemData != null && d.m_itemData.m_shared != null)
                             l.Add(new Cond { Kind = CondKind.Material, Value = d.m_itemData.m_shared.m_name });
                     break;
@@ -860,7 +860,7 @@ internal class OstCatalog
         // never left without a condition. For a row with Biome None this gives whatever name
         // GetBiomeName returns for None.
         if (l.Count == 0)
-            l.Add(OstCatalog.BiomeCond(row.Biome));
+            l.Add(BiomeCond(row.Biome));
         return l;
     }
 
@@ -886,20 +886,20 @@ internal class OstCatalog
             if (s == "enemy")
                 EnemyIcons.TryGetValue(biome, out spr);
             else if (s.StartsWith("@"))
-                spr = OstCatalog.TrophyIcon(OstCatalog.Creature(s.Substring(1)));
+                spr = TrophyIcon(Creature(s.Substring(1)));
             else if (s.StartsWith("pin:"))
-                spr = OstCatalog.PinIcon(s.Substring(4));
+                spr = PinIcon(s.Substring(4));
             else if (s.StartsWith("trader:"))
             {
                 // A trader's first item with an icon.
-                foreach (ItemDrop d in OstCatalog.TraderItems(s.Substring(7)))
-                    if ((spr = OstCatalog.ItemIcon(d.gameObject)) != null)
+                foreach (ItemDrop d in TraderItems(s.Substring(7)))
+                    if ((spr = ItemIcon(d.gameObject)) != null)
                         break;
             }
             else if (s.StartsWith("~"))
-                spr = OstCatalog.ItemIcon(OstCatalog.FindItem(s.Substring(1)));
+                spr = ItemIcon(FindItem(s.Substring(1)));
             else
-                spr = OstCatalog.ItemIcon(ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(s) : null);
+                spr = ItemIcon(ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(s) : null);
 
             if (spr != null)
                 return spr;
@@ -975,13 +975,13 @@ internal class OstCatalog
         if (ObjectDB.instance != null)
             foreach (Recipe r in ObjectDB.instance.m_recipes)
                 if (r != null && r.m_enabled && r.m_item != null && r.m_item.m_itemData != null && r.m_item.m_itemData.m_shared != null
-                    && OstCatalog.Needs(r.m_resources, itemPrefab))
+                    && Needs(r.m_resources, itemPrefab))
                     names.Add(r.m_item.m_itemData.m_shared.m_name);
         if (ZNetScene.instance != null)
             foreach (GameObject go in ZNetScene.instance.m_prefabs)
             {
                 Piece p = go != null ? go.GetComponent(typeof(Piece)) as Piece : null;
-                if (p != null && p.m_enabled && !string.IsNullOrEmpty(p.m_name) && OstCatalog.Needs(p.m_resources, itemPrefab))
+                if (p != null && p.m_enabled && !string.IsNullOrEmpty(p.m_name) && Needs(p.m_resources, itemPrefab))
                     names.Add(p.m_name);
             }
         return new List<string>(names);
@@ -1104,13 +1104,13 @@ internal class OstCatalog
             foreach (CharacterDrop.Drop d in cd.m_drops)
                 if (d != null && d.m_prefab != null && d.m_prefab.name.StartsWith("Trophy", System.StringComparison.OrdinalIgnoreCase))
                 {
-                    Sprite icon = OstCatalog.ItemIcon(d.m_prefab);
+                    Sprite icon = ItemIcon(d.m_prefab);
                     if (icon != null)
                         return icon;
                 }
 
         // Then the item named "Trophy" + the creature's prefab name.
-        return OstCatalog.ItemIcon(ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Trophy" + creature.name) : null);
+        return ItemIcon(ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Trophy" + creature.name) : null);
     }
 
     /// <summary>"name:a,b;name:c" into a map of names to values.</summary>

@@ -43,11 +43,10 @@ namespace TALTATO.TotemOfSongs
 
             // Every texel is the average of the block of the picture's own pixels it covers.
             int step = s_maskSize / size;
-            Texture2D texture = new Texture2D(size, size, TextureFormat.ARGB32, mipmaps, false);
-            texture.name = "TALTATO_Quaver";
-            texture.wrapMode = TextureWrapMode.Clamp;
-            texture.filterMode = FilterMode.Point;
-            made = texture;
+            made = new Texture2D(size, size, TextureFormat.ARGB32, mipmaps, false);
+            made.name = "TALTATO_Quaver";
+            made.wrapMode = TextureWrapMode.Clamp;
+            made.filterMode = FilterMode.Point;
 
             Color32[] pixels = new Color32[size * size];
             for (int y = 0; y < size; y++)
