@@ -23,8 +23,6 @@ namespace TALTATO.TotemOfSongs
         // Whether the totem plays a day track and a night track.
         private static bool DayNight => s_totem != null && s_totem.Plays == HomePlays.DayNight;
 
-        private static Plugin P => Plugin.Instance;
-
         // Layout, in pixels. The panel is a fixed size and the list scrolls.
         private const float PanelW = 1000f, Pad = 30f, LeftW = 390f, ColGap = 44f;
         private const float SetH = 36f, SetPitch = 40f, DropW = 160f, IconSize = 30f;
@@ -68,7 +66,7 @@ namespace TALTATO.TotemOfSongs
         private static TMP_Dropdown s_showNext; private static Image s_slotFrame; private static int s_showFrame;
         // Pad input is ignored until this time, while and after a dropdown is open.
         private static float s_busyUntil;
-        private static System.Reflection.FieldInfo s_tooltipBox;
+        private static System.Reflection.FieldInfo s_tooltipField;
         // The frame the menu closed on: the press that closed it still blocks the
         // game's own input for a frame.
         private static int s_closedFrame = -10;
@@ -313,39 +311,39 @@ namespace TALTATO.TotemOfSongs
             Background(ig, panel.gameObject.AddComponent<Image>());
 
             // The home's own name on a home totem, the generic name otherwise.
-            string title = !s_totem.IsHome ? "Totem of Songs" : Plugin.HomeName(s_totem.transform.position) ?? "";
-            Place(Label(k.Title, panel, "Soundtrack", TextAlignmentOptions.Center).rectTransform, 30f, 30f + LeftW, 20f, 48f);
-            var totem = Label(k.Title, panel, title, TextAlignmentOptions.Center);
-            Place(totem.rectTransform, rightX, rightEnd, 20f, 48f);
-            NoWrap(totem);
-            // The right inset of the rule is PanelW - 30 - LeftW, so the left rule ends at 30 +
+            string title = !s_totem.IsHome ? Totem.Name : Plugin.HomeName(s_totem.transform.position) ?? "";
+            Place(Label(k.Title, panel, "Soundtrack", TextAlignmentOptions.Center).rectTransform, Pad, Pad + LeftW, 20f, 48f);
+            var titleText = Label(k.Title, panel, title, TextAlignmentOptions.Center);
+            Place(titleText.rectTransform, rightX, rightEnd, 20f, 48f);
+            NoWrap(titleText);
+            // The right inset of the rule is PanelW - Pad - LeftW, so the left rule ends at Pad +
             // LeftW, the left column's edge.
-            HRule(panel, 30f, PanelW - 30f - LeftW, TopH - 12f);
-            HRule(panel, rightX, 30f, TopH - 12f);
+            HRule(panel, Pad, PanelW - Pad - LeftW, TopH - 12f);
+            HRule(panel, rightX, Pad, TopH - 12f);
             // The vertical rule sits halfway through the gap between the two columns.
-            VRule(panel, 30f + LeftW + ColGap / 2f, 26f, TopH + boxH - 20f - 6f);
+            VRule(panel, Pad + LeftW + ColGap / 2f, 26f, TopH + boxH - 20f - 6f);
 
             // The description in its own darker box below both columns.
-            Place(Shade(panel, DescShade), 30f, PanelW - 30f, listTop - 8f, 78f);
+            Place(Shade(panel, DescShade), Pad, PanelW - Pad, listTop - 8f, 78f);
             s_desc = Label(k.Body, panel, "", TextAlignmentOptions.TopLeft);
             Place(s_desc.rectTransform, 42f, PanelW - 42f, listTop - 2f, 66f);
             s_hint = Label(k.Body, panel, "", TextAlignmentOptions.Center);
-            Place(s_hint.rectTransform, 30f, PanelW - 30f, listTop + 66f + 8f, 28f);
+            Place(s_hint.rectTransform, Pad, PanelW - Pad, listTop + 66f + 8f, 28f);
 
             // Left column: one setting per biome, with its name and the icons.
             var bio = NewRect("Biomes", panel);
-            Place(bio, 30f, 30f + LeftW, TopH, topSetsH);
+            Place(bio, Pad, Pad + LeftW, TopH, topSetsH);
             for (int i = 0; i < n; i++)
             {
                 var b = OstCatalog.BiomeOrder[i];
                 var offered = Modes.For(b);
                 var opts = new string[offered.Length];
                 for (int m = 0; m < offered.Length; m++) opts[m] = Modes.Label(offered[m]);
-                bool known;
-                Sprite icon = Plugin.Instance.BiomeIcon(b, out known);
+                bool unseen;
+                Sprite icon = Plugin.Instance.BiomeIcon(b, out unseen);
                 // A biome's icon is drawn black when it is flagged this way, so an undiscovered
                 // biome looks the way an unseen item does.
-                var row = SettingRow(k, bio, i * SetPitch, 0, BiomeName(b), ModeDesc(b), true, icon, unseen: known);
+                var row = SettingRow(k, bio, i * SetPitch, 0, BiomeName(b), ModeDesc(b), true, icon, unseen: unseen);
                 // Each biome's own shade, where it has one, and its name light
                 // over it, as in the group header.
                 if (BiomeShade.TryGetValue(b, out var shade))
@@ -384,7 +382,7 @@ namespace TALTATO.TotemOfSongs
             when.Locked = !s_canEdit;
             if (when.Drop != null) when.Drop.interactable = s_canEdit;
 
-            HRule(panel, rightX, 30f, TopH + SetPitch + 7f);
+            HRule(panel, rightX, Pad, TopH + SetPitch + 7f);
 
             // Right column: the tracks, which scrolls below its own heading.
             var list = NewRect("List", panel);
@@ -448,7 +446,7 @@ namespace TALTATO.TotemOfSongs
             s_content.sizeDelta = new Vector2(0f, y);
 
             // Volume on the right, under the tracks.
-            HRule(panel, rightX, 30f, TopH + boxH - SetPitch - 5f);
+            HRule(panel, rightX, Pad, TopH + boxH - SetPitch - 5f);
             var volBox = NewRect("Volume", panel);
             Place(volBox, rightX, rightEnd, TopH + boxH - SetPitch, SetPitch);
             var volRow = SettingRow(k, volBox, 0f, 1, "Volume", VolumeDesc(chosenTotem), false, null);
@@ -528,7 +526,7 @@ namespace TALTATO.TotemOfSongs
         private static GameObject Copy(Component control, Transform holder, Vector2 fallback, out Vector2 size)
         {
             var rt = (RectTransform)control.transform;
-            size = control.transform.GetComponent<RectTransform>().rect.size;
+            size = rt.rect.size;
             // The size falls back from the live rect to sizeDelta and then to the fallback,
             // because an inactive prefab can report zero.
             if (size.x < 1f || size.y < 1f) size = rt.sizeDelta;
@@ -537,10 +535,10 @@ namespace TALTATO.TotemOfSongs
             StripLocalize(go);
             foreach (var t in go.GetComponentsInChildren<Valheim.SettingsGui.SettingsTooltip>(true))
             {
-                if (s_tooltipBox == null)
-                    s_tooltipBox = typeof(Valheim.SettingsGui.SettingsTooltip).GetField("m_tooltip",
+                if (s_tooltipField == null)
+                    s_tooltipField = typeof(Valheim.SettingsGui.SettingsTooltip).GetField("m_tooltip",
                         System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                var box = s_tooltipBox != null ? s_tooltipBox.GetValue(t) as GameObject : null;
+                var box = s_tooltipField != null ? s_tooltipField.GetValue(t) as GameObject : null;
                 // The tooltip box is destroyed only when it belongs to the copy, so the game's
                 // shared tooltip is never removed.
                 if (box != null && box != go && box.transform.IsChildOf(go.transform)) UnityEngine.Object.DestroyImmediate(box);
@@ -599,11 +597,11 @@ namespace TALTATO.TotemOfSongs
             foreach (var t in go.GetComponentsInChildren<TMP_Text>(true))
                 if (t.gameObject != go && t != d.captionText && t != d.itemText && !t.transform.IsChildOf(d.template))
                     t.gameObject.SetActive(false);
-            var border = (RectTransform)go.transform;
-            border.anchorMin = border.anchorMax = new Vector2(1f, 0.5f);
-            border.pivot = new Vector2(1f, 0.5f);
-            border.anchoredPosition = new Vector2(-10f, 0f);
-            border.sizeDelta = new Vector2(DropW, Mathf.Min(k.DropSize.y, GroupH));
+            var dropRt = (RectTransform)go.transform;
+            dropRt.anchorMin = dropRt.anchorMax = new Vector2(1f, 0.5f);
+            dropRt.pivot = new Vector2(1f, 0.5f);
+            dropRt.anchoredPosition = new Vector2(-10f, 0f);
+            dropRt.sizeDelta = new Vector2(DropW, Mathf.Min(k.DropSize.y, GroupH));
             // A new event drops the listeners the copy brought with it from the settings sheet.
             d.onValueChanged = new TMP_Dropdown.DropdownEvent();
             d.ClearOptions();
@@ -753,16 +751,16 @@ namespace TALTATO.TotemOfSongs
                 float w = k.ToggleSize.x;
                 row.Refresh = () =>
                 {
-                    bool s = DayNight;
+                    bool dayNight = DayNight;
                     day.SetIsOnWithoutNotify(chosen());
-                    ng.SetIsOnWithoutNotify(s && chosenNight());
+                    ng.SetIsOnWithoutNotify(dayNight && chosenNight());
                     // Without a night track the night box is hidden and the day
                     // box takes its place.
-                    ng.gameObject.SetActive(s);
+                    ng.gameObject.SetActive(dayNight);
                     day.interactable = ng.interactable = s_canEdit;
-                    dayTint(s);
-                    ((RectTransform)day.transform).anchoredPosition = new Vector2(-(s ? 12f + w + 6f : 12f), 0f);
-                    name.offsetMax = new Vector2(-(s ? 2f * w + 6f : w) - 26f, 0f);
+                    dayTint(dayNight);
+                    ((RectTransform)day.transform).anchoredPosition = new Vector2(-(dayNight ? 12f + w + 6f : 12f), 0f);
+                    name.offsetMax = new Vector2(-(dayNight ? 2f * w + 6f : w) - 26f, 0f);
                 };
             }
             return row;
@@ -832,9 +830,9 @@ namespace TALTATO.TotemOfSongs
             panel.sizeDelta = new Vector2(620f, panelH);
             Background(ig, panel.gameObject.AddComponent<Image>());
 
-            Place(Label(k.Title, panel, "Select your soundtrack", TextAlignmentOptions.Center).rectTransform, 30f, 620f - 30f, 20f, 48f);
+            Place(Label(k.Title, panel, "Select your soundtrack", TextAlignmentOptions.Center).rectTransform, Pad, 620f - Pad, 20f, 48f);
             var list = NewRect("Choices", panel);
-            Place(list, 30f, 620f - 30f, TopH, n * s_pitch);
+            Place(list, Pad, 620f - Pad, TopH, n * s_pitch);
             for (int i = 0; i < n; i++)
             {
                 var s = Soundtracks[i];
@@ -842,12 +840,12 @@ namespace TALTATO.TotemOfSongs
                     .Click = () => { Plugin.Instance.ChooseSoundtrack(s); Close(); };
             }
 
-            Place(Shade(panel, DescShade), 30f, 620f - 30f, descTop - 8f, 78f);
+            Place(Shade(panel, DescShade), Pad, 620f - Pad, descTop - 8f, 78f);
             s_desc = Label(k.Body, panel, "", TextAlignmentOptions.TopLeft);
             Place(s_desc.rectTransform, 42f, 620f - 42f, descTop - 2f, 66f);
-            Place(Label(k.Body, panel, "You can change your settings by building a Totem of Songs.", TextAlignmentOptions.Center).rectTransform, 30f, 620f - 30f, descTop + 66f + 8f, 28f);
+            Place(Label(k.Body, panel, "You can change your settings by building a Totem of Songs.", TextAlignmentOptions.Center).rectTransform, Pad, 620f - Pad, descTop + 66f + 8f, 28f);
             s_hint = Label(k.Body, panel, "", TextAlignmentOptions.Center);
-            Place(s_hint.rectTransform, 30f, 620f - 30f, descTop + 66f + 8f + 28f, 28f);
+            Place(s_hint.rectTransform, Pad, 620f - Pad, descTop + 66f + 8f + 28f, 28f);
 
             UnityEngine.Object.DestroyImmediate(holder.gameObject);
             s_col = 0;
@@ -912,9 +910,9 @@ namespace TALTATO.TotemOfSongs
             var rt = NewRect("Group", parent);
             Stretch(rt, y, GroupH);
             const float LeftX = 8f;
-            bool known;
-            Sprite sprite = Plugin.Instance.BiomeIcon(b, out known);
-            Icon(rt, LeftX, sprite, unseen: known);
+            bool unseen;
+            Sprite sprite = Plugin.Instance.BiomeIcon(b, out unseen);
+            Icon(rt, LeftX, sprite, unseen: unseen);
             var name = Label(k.Head, rt, BiomeName(b), TextAlignmentOptions.MidlineLeft);
             // Auto sizing is turned off. The header is 72% of the heading size, but never under
             // 15.
@@ -1294,8 +1292,8 @@ namespace TALTATO.TotemOfSongs
                 if (!s_canEdit || (night && !DayNight)) { RefreshValues(); return; }
                 // The side the preview follows, set before the change.
                 Plugin.Instance.PreviewSide = night ? 1 : 0;
-                var toggle = night ? r.ClickNight : r.Click;
-                if (toggle != null) toggle();
+                var click = night ? r.ClickNight : r.Click;
+                if (click != null) click();
                 RefreshValues();
                 return;
             }
